@@ -44,8 +44,9 @@ namespace Reporting
                 var fields = attribute.SelectNodes(".//Атрибут[not(Атрибут)]");
                 if (fields.Count == 0)
                 {
-                    Attributes[attribute.GetAttribute("Имя")] = attribute.GetAttribute("Значение");
-                    Parts[0].Rows.Add(Row(attribute));
+                    var row = Row(attribute);
+                    Attributes[row.Key] = row.Value;
+                    Parts[0].Rows.Add(row);
                     continue;
                 }
 
