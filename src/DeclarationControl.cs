@@ -98,8 +98,8 @@ namespace ZendaRen.SpravkaBK.Reporting
 
                 dc._internalPages.ForEach(x => x.Scale = (double)e.NewValue);
 
-                // Nothing is shown until pages exist and a page number is at least 1.
-                if (dc._internalPages.Count == 0 || dc.CurrentPageNumber < 1)
+                // Nothing is shown unless the page number is from 1 to the page count.
+                if (dc._internalPages.Count == 0 || dc.CurrentPageNumber < 1 || dc.CurrentPageNumber > dc._internalPages.Count)
                     return;
 
                 var page = dc._internalPages[dc.CurrentPageNumber - 1];
@@ -117,14 +117,15 @@ namespace ZendaRen.SpravkaBK.Reporting
         private static void OnCurrentPageNumberChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var dc = d as DeclarationControl;
-            // Page numbers start at 1; values below 1 or before any pages are built show nothing.
-            if (dc != null && (int)e.NewValue >= 1 && dc._internalPages.Count > 0)
+            // Page numbers start at 1; values below 1, above the page count or before any pages are
+            // built show nothing.
+            if (dc != null && (int)e.NewValue >= 1 && (int)e.NewValue <= dc._internalPages.Count)
             {
                 var page = dc._internalPages[(int)e.NewValue - 1];
 
                 // Only one page is ever a child, so the old one is taken off before the new one is
                 // added.
-                if ((int)e.OldValue > 0 && dc.Pages.Count > 0)
+                if (dc.Pages.Count > 0)
                 {
                     var p = (PageVisual) dc.Pages[0];
                     dc.RemoveChild(p);
@@ -251,6 +252,10 @@ namespace ZendaRen.SpravkaBK.Reporting
 
             // Left padding of 95 units is wider than the right one of 38.
             Padding = new Thickness(95, 0, 38, 0);
+
+            // Builds the first initializer as a change of PrintAddress does, so ReportData can be
+            // set before any statement is selected.
+            OnPrintAddressChanged(this, new DependencyPropertyChangedEventArgs(PrintAddressProperty, PrintAddress, PrintAddress));
 
             CurrentPageNumber = 1;
         }
