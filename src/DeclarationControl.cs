@@ -99,7 +99,7 @@ namespace ZendaRen.SpravkaBK.Reporting
                 dc._internalPages.ForEach(x => x.Scale = (double)e.NewValue);
 
                 // Nothing is shown unless the page number is from 1 to the page count.
-                if (dc._internalPages.Count == 0 || dc.CurrentPageNumber < 1 || dc.CurrentPageNumber > dc._internalPages.Count)
+                if (dc.CurrentPageNumber < 1 || dc.CurrentPageNumber > dc._internalPages.Count)
                     return;
 
                 var page = dc._internalPages[dc.CurrentPageNumber - 1];
