@@ -478,7 +478,7 @@ namespace ZendaRen.SpravkaBK.Reporting
 
                 savePageToImageFile ( page, pngFileName, PageWidth, PageHeight, new PngBitmapEncoder () );
                 // The TIFF is made from the PNG just written, so the PNG must be saved first.
-                png2tiff_2 ( pngFileName, tiffFileName );
+                convertPngToTiff ( pngFileName, tiffFileName );
             }
             // Forces collection after the loop because each page leaves large bitmaps behind.
             GC.Collect ();
@@ -499,7 +499,7 @@ namespace ZendaRen.SpravkaBK.Reporting
             }
         }
 
-        private void png2tiff_2 ( string pngFileName, string tiffFileName ) {
+        private void convertPngToTiff ( string pngFileName, string tiffFileName ) {
             using ( var encParams = new System.Drawing.Imaging.EncoderParameters ( 1 ) ) {
                 // 4 - это CCITT4 - алгоритм сжатия без потерь.
                 encParams.Param [ 0 ] = new System.Drawing.Imaging.EncoderParameter (
