@@ -426,12 +426,12 @@ namespace ZendaRen.SpravkaBK.Reporting
                                   x.DrawWatermark = DrawWatermark;
                               });
             var document = new DeclarationPaginator(PageWidth, PageHeight, pages);
-            XpsDocumentWriter doc = PrintQueue.CreateXpsDocumentWriter(printQueue);
+            XpsDocumentWriter writer = PrintQueue.CreateXpsDocumentWriter(printQueue);
 
             // With a folder given, pages are saved as images and nothing is written to the
             // printer.
             if ( folderNameToSaveImages == null ) {
-                doc.Write ( document, ticket );
+                writer.Write ( document, ticket );
                 return;
             }
 
@@ -446,7 +446,7 @@ namespace ZendaRen.SpravkaBK.Reporting
 
                 // Example: prefix "r", main index 7, page 2, part 1, page 3 in part gives
                 // "r.007.002.0001.0003".
-                String fimgnm = String.Format ( "{0}.{1:D3}.{2:D3}.{3:D4}.{4:D4}",
+                String baseFileName = String.Format ( "{0}.{1:D3}.{2:D3}.{3:D4}.{4:D4}",
                                       fileNamePrefix,
                                       fileNameMainIndex,
                                       page.PageNumber,
@@ -454,10 +454,10 @@ namespace ZendaRen.SpravkaBK.Reporting
                                       page.PageNumberAtPart
                                       );
 
-                var pngFileName = Path.Combine ( folderName, string.Format ( "{0}.png", fimgnm ) );
-                var tiffFileName = Path.Combine ( folderName, string.Format ( "{0}.tiff", fimgnm ) );
+                var pngFileName = Path.Combine ( folderName, string.Format ( "{0}.png", baseFileName ) );
+                var tiffFileName = Path.Combine ( folderName, string.Format ( "{0}.tiff", baseFileName ) );
 
-                var metaFileName = Path.Combine ( folderName, string.Format ( "{0}.info", fimgnm ) );
+                var metaFileName = Path.Combine ( folderName, string.Format ( "{0}.info", baseFileName ) );
 
                 // Old files with the same name are deleted first so a page is never left with
                 // stale metadata or images.
@@ -504,12 +504,12 @@ namespace ZendaRen.SpravkaBK.Reporting
                 // 4 - это CCITT4 - алгоритм сжатия без потерь.
                 encParams.Param [ 0 ] = new System.Drawing.Imaging.EncoderParameter (
                     System.Drawing.Imaging.Encoder.Compression, ( long ) 4 );
-                // Picks the GDI+ TIFF encoder by its codec name; if that name is not found, ici is
-                // null.
-                var ici =  System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders ().FirstOrDefault(
+                // Picks the GDI+ TIFF encoder by its codec name; if that name is not found, tiffCodec
+                // is null.
+                var tiffCodec = System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders ().FirstOrDefault(
                     o => o.CodecName == "Built-in TIFF Codec" );
-                using ( var fsm = System.Drawing.Image.FromFile ( pngFileName ) ) {
-                    fsm.Save ( tiffFileName, ici, encParams );
+                using ( var image = System.Drawing.Image.FromFile ( pngFileName ) ) {
+                    image.Save ( tiffFileName, tiffCodec, encParams );
                 }
                 encParams.Param [ 0 ].Dispose ();
             }
